@@ -191,6 +191,22 @@ namespace Evravex.Windows
             }
         }
 
+        private async Task CaptureProgressAsync()
+        {
+            if (!_initialized) return;
+            try
+            {
+                var progressScript = "(() => {\n" +
+                    "  const video = document.querySelector(\"video\");\n" +
+                    "  return video ? [video.currentTime, video.duration] : null;\n" +
+                    "})()";
+                var values = System.Text.Json.JsonSerializer.Deserialize<double?[]>(await PlayerView.ExecuteScriptAsync(progressScript));
+                if (values is [double position, double duration] && double.IsFinite(position) && double.IsFinite(duration) && position > 0 && duration > 0)
+                    await _progressStore.SaveAsync(ProgressKey, position, duration, CancellationToken.None);
+            }
+            catch { }
+        }
+
         private void ShowPlayerError(string message) => Dispatcher.Invoke(() =>
         {
             StatusText.Text = message;
