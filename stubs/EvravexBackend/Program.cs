@@ -72,7 +72,7 @@ app.MapGet("/catalog/{mediaType}/{id:int}", (string mediaType, int id) => Find(i
         title.Id, title.MediaType, title.Title, title.Name, title.Overview, title.PosterPath, title.BackdropPath, title.VoteAverage,
         title.Videos, title.Credits, title.WatchProviders,
         Recommendations = new { Results = title.Recommendations.Select(id => Summary(data.Catalog.Single(other => other.Id == id))) },
-        Seasons = title.Seasons?.Select(season => new { season.SeasonNumber, season.Name })
+        Seasons = (title.Seasons ?? []).Select(season => new { season.SeasonNumber, season.Name })
     }));
 
 app.MapGet("/catalog/tv/{id:int}/seasons/{number:int}", (int id, int number) =>
