@@ -7,7 +7,7 @@ using Evravex.Windows.Core.Models;
 
 namespace Evravex.Windows.Core.Services;
 
-// Speaks the backend contract of shared/backend-api.md: snake_case JSON, an anonymous session per
+// Speaks the EVRAVEX backend's contract: snake_case JSON, an anonymous session per
 // installation sent as a bearer token, and EvravexApiException with the backend's own message.
 public sealed class EvravexApiClient
 {

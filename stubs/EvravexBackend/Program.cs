@@ -1,5 +1,5 @@
-// Stands in for the EVRAVEX backend, which cannot be had here. It answers the contract of
-// shared/backend-api.md from the catalog, polls and community settings in backend-data.json beside it,
+// Stands in for the EVRAVEX backend, which cannot be had here. It answers what EvravexApiClient
+// sends from the catalog, polls and community settings in backend-data.json beside it,
 // and keeps sessions, lists, history, reviews, votes and reports in memory until it stops.
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
