@@ -36,6 +36,41 @@ internal static class InstallerOperations
     private static extern bool MoveFileEx(string existingFileName, string? newFileName, int flags);
 
     /// <summary>
+    /// WINTRUST_ACTION_GENERIC_VERIFY_V2: Authenticode, the file's hash against its signature.
+    /// </summary>
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr File;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr FileInfo;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProviderFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
+    }
+
+    /// <summary>
     /// Normalised once with GetFullPath, so comparisons against it in ValidateInstallTarget and
     /// RunUninstallWorker match exact full paths.
     /// </summary>
@@ -236,11 +271,20 @@ internal static class InstallerOperations
 
         // Uses a fixed temp name, and File.Create overwrites any earlier download.
         var bootstrapper = Path.Combine(Path.GetTempPath(), "MicrosoftEdgeWebview2Setup.exe");
-        using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) })
-        await using (var destination = File.Create(bootstrapper))
-        await using (var source = await http.GetStreamAsync("https://go.microsoft.com/fwlink/p/?LinkId=2124703"))
+        try
         {
-            await source.CopyToAsync(destination);
+            using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(2) })
+            await using (var destination = File.Create(bootstrapper))
+            await using (var source = await http.GetStreamAsync("https://go.microsoft.com/fwlink/p/?LinkId=2124703"))
+            {
+                await source.CopyToAsync(destination);
+            }
+        }
+        // A failed download (no network, a timeout, a dropped connection) does not fail the
+        // install: it answers false and the runtime is left for later.
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException)
+        {
+            return false;
         }
 
         // The signature is checked before running. A mismatch throws and the file is never
@@ -297,12 +341,31 @@ internal static class InstallerOperations
         var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
         using var chain = new X509Chain();
         chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
-        // Both tests must pass: the subject must contain the name, and the chain must build with
-        // online revocation checking.
-        if (!certificate.Subject.Contains("Microsoft Corporation", StringComparison.OrdinalIgnoreCase) ||
+        // All three tests must pass: the file must match its own signature, the subject must
+        // contain the name, and the chain must build with online revocation checking.
+        if (!SignatureMatchesFile(path) ||
+            !certificate.Subject.Contains("Microsoft Corporation", StringComparison.OrdinalIgnoreCase) ||
             !chain.Build(certificate))
         {
             throw new InvalidDataException("O componente baixado não possui uma assinatura válida.");
+        }
+    }
+
+    private static bool SignatureMatchesFile(string path)
+    {
+        var fileInfo = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        var fileInfoPointer = Marshal.AllocHGlobal(fileInfo.Size);
+        try
+        {
+            Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+            // No UI (2), a file (1); revocation is left to the chain check.
+            var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, FileInfo = fileInfoPointer };
+            return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPointer);
+            Marshal.FreeHGlobal(fileInfoPointer);
         }
     }
 
