@@ -133,9 +133,10 @@ public partial class MainWindow : Window
                 return;
             }
             SetBusy(true, "Pesquisando…");
+            var token = _pageCancellation.Token;
             try
             {
-                var items = await _api.SearchAsync(query, _pageCancellation.Token);
+                var items = await _api.SearchAsync(query, token);
                 results.Children.Clear();
                 if (items.Count == 0)
                     ShowInlineMessage(results, "Nenhum título encontrado. Tente outro nome.");
@@ -145,7 +146,7 @@ public partial class MainWindow : Window
                     results.Children.Add(CreateCardGrid(items));
                 }
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception exception)
             {
                 ShowInlineMessage(results, FriendlyMessage(exception));
@@ -197,7 +198,7 @@ public partial class MainWindow : Window
             foreach (var poll in polls.Take(2))
                 PageHost.Children.Add(CreatePollCard(poll));
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
         catch { } // Enquetes não devem impedir a tela inicial de abrir.
     }
 
@@ -412,13 +413,15 @@ public partial class MainWindow : Window
             try
             {
                 var loadedSeason = await _api.GetSeasonAsync(details.Id, season.SeasonNumber, token);
+                if (!ReferenceEquals(selector.SelectedItem, season)) return;
                 episodeHost.Children.Clear();
                 foreach (var episode in loadedSeason.Episodes)
                     episodeHost.Children.Add(CreateEpisodeRow(details, episode, token));
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             catch (Exception exception)
             {
+                if (!ReferenceEquals(selector.SelectedItem, season)) return;
                 episodeHost.Children.Clear();
                 episodeHost.Children.Add(CreateParagraph(FriendlyMessage(exception)));
             }
@@ -874,12 +877,13 @@ public partial class MainWindow : Window
     {
         BeginPage(title);
         SetBusy(true, busyText);
+        var token = _pageCancellation.Token;
         try
         {
-            await content(_pageCancellation.Token);
+            await content(token);
             PageScroll.ScrollToTop();
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception exception)
         {
             PageHost.Children.Clear();

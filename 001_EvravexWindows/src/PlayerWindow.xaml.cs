@@ -169,7 +169,7 @@ namespace Evravex.Windows
         {
             var saved = await _progressStore.GetAsync(ProgressKey, _lifetime.Token);
             if (saved == null || saved.PositionSeconds < 15 || saved.PositionSeconds / saved.DurationSeconds >= 0.9) return;
-            var resumeText = TimeSpan.FromSeconds(saved.PositionSeconds).ToString(@"mm\:ss");
+            var resumeText = TimeSpan.FromSeconds(saved.PositionSeconds).ToString(saved.PositionSeconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss");
             var result = MessageBox.Show($"Continuar de {resumeText}?", "Continuar assistindo",
                 MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result != MessageBoxResult.Yes) return;
@@ -185,9 +185,9 @@ namespace Evravex.Windows
                         "})()";
                     var result2 = await PlayerView.ExecuteScriptAsync(seekScript);
                     if (result2 == "true") break;
+                    await Task.Delay(1200, _lifetime.Token);
                 }
                 catch { break; }
-                await Task.Delay(1200, _lifetime.Token);
             }
         }
 
