@@ -183,8 +183,7 @@ namespace Evravex.Windows
                         "  video.currentTime = " + saved.PositionSeconds.ToString(CultureInfo.InvariantCulture) + ";\n" +
                         "  return true;\n" +
                         "})()";
-                    var result2 = await PlayerView.ExecuteScriptAsync(seekScript);
-                    if (result2 == "true") break;
+                    if (await PlayerView.ExecuteScriptAsync(seekScript) == "true") break;
                     await Task.Delay(1200, _lifetime.Token);
                 }
                 catch { break; }
